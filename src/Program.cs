@@ -522,8 +522,8 @@ namespace PBFingerBridge
             WinBio.UnitSchema unit;
             FindUnit(out unit);
 
-            // Type 3 marks the identity as a template GUID, the form enrollment reports.
-            WinBio.Identity id = new WinBio.Identity { Type = 3, TemplateGuid = g };
+            // Type 2 marks the identity as a template GUID, the form enrollment reports.
+            WinBio.Identity id = new WinBio.Identity { Type = 2, TemplateGuid = g };
             int hr = WinBio.WinBioDeleteTemplate(_session, unit.UnitId, ref id, subFactor);
             // A failure with a specific sub-factor is retried with 255.
             if (hr != WinBio.Ok && subFactor != 255)
