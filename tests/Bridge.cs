@@ -116,6 +116,9 @@ namespace PBFingerBridge.Tests
 
         public void Quit()
         {
+            // Waits for the worker to let go first: Mono's shutdown can hang on a focus window that
+            // is still closing.
+            Ask("delete -", "deleteDone");
             Send("quit");
             Assert.True(_process.WaitForExit(10000), "still running after quit");
             Assert.Equal(0, _process.ExitCode);
