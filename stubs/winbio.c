@@ -278,14 +278,14 @@ int32_t WinBioEnrollCommit(uint32_t sessionHandle, Identity *identity, uint8_t *
     identity->type = WINBIO_ID_TYPE_GUID;
     s->samples = 0;
     FILE *f = openState("templates", "r");
-    while (nextTemplate(f, &t))
-        if (t.subFactor == s->subFactor && strcmp(t.finger, s->finger) == 0)
-        {
-            fclose(f);
-            identity->value.templateGuid = t.id;
-            return S_OK;
-        }
+    int found = 0;
+    while (!found && nextTemplate(f, &t)) found = t.subFactor == s->subFactor && strcmp(t.finger, s->finger) == 0;
     if (f) fclose(f);
+    if (found)
+    {
+        identity->value.templateGuid = t.id;
+        return S_OK;
+    }
     getrandom(&t.id, sizeof t.id, 0);
     t.id.data3 = (t.id.data3 & 0x0FFF) | 0x4000;
     t.id.data4[0] = (t.id.data4[0] & 0x3F) | 0x80;
