@@ -318,7 +318,7 @@ namespace PBFingerBridge
         static void RunEnroll(int slot, int forcedSub)
         {
             // Hold a small topmost "ELDALIA Service" focus window for the whole
-            // enrollment; it is released when enrollment finishes, in all cases.
+            // enrollment; it and the unit lock are released when it finishes, in all cases.
             try
             {
                 ShowFocusWindow();
@@ -326,6 +326,8 @@ namespace PBFingerBridge
             }
             finally
             {
+                WinBio.UnitSchema unit;
+                if (_sessionOpen && FindUnit(out unit)) WinBio.WinBioUnlockUnit(_session, unit.UnitId);
                 CloseFocusWindow();
             }
         }

@@ -101,7 +101,7 @@ namespace PBFingerBridge
         /// The native call writes a BOOLEAN-sized value, which this bool declaration must match.
         /// </summary>
         [DllImport("winbio.dll")]
-        public static extern int WinBioEnrollCommit(uint sessionHandle, out Identity identity, out bool isNewTemplate);
+        public static extern int WinBioEnrollCommit(uint sessionHandle, out Identity identity, [MarshalAs(UnmanagedType.U1)] out bool isNewTemplate);
 
         [DllImport("winbio.dll")]
         public static extern int WinBioEnrollDiscard(uint sessionHandle);
@@ -121,8 +121,7 @@ namespace PBFingerBridge
         public static extern int WinBioLockUnit(uint sessionHandle, uint unitId);
 
         /// <summary>
-        /// Declared but never called here; the unit locked during enrollment stays locked until its
-        /// session closes.
+        /// Called when an enrollment ends, so the unit it locked is free for other biometric apps.
         /// </summary>
         [DllImport("winbio.dll")]
         public static extern int WinBioUnlockUnit(uint sessionHandle, uint unitId);

@@ -21,7 +21,7 @@ namespace PBFingerBridge.Tests
         static readonly string Exe = Path.Combine(Root, "bin", "Release", "net48", "PBFingerBridge.exe");
 #endif
         public readonly string Dir = Directory.CreateTempSubdirectory("winbio-").FullName;
-        readonly BlockingCollection<string> _lines = new BlockingCollection<string>();
+        BlockingCollection<string> _lines;
         Process _process;
 
         public Bridge(params string[] units)
@@ -64,7 +64,9 @@ namespace PBFingerBridge.Tests
         public JsonElement Open()
         {
             _process = Start("mono", "\"" + Exe + "\"");
-            _process.OutputDataReceived += (sender, e) => { if (e.Data != null) _lines.Add(e.Data); };
+            // Lines of its own, as Mono may still report an aborted worker after an earlier quit.
+            var lines = _lines = new BlockingCollection<string>();
+            _process.OutputDataReceived += (sender, e) => { if (e.Data != null) lines.Add(e.Data); };
             _process.BeginOutputReadLine();
             return Expect("status");
         }
