@@ -270,7 +270,6 @@ namespace PBFingerBridge
                     // across processes, so borrow the current foreground
                     // thread's input queue first.
                     IntPtr fg = WinBio.GetForegroundWindow();
-                    uint _;
                     uint fgThread = WinBio.GetWindowThreadProcessId(fg, out _);
                     uint thisThread = WinBio.GetCurrentThreadId();
                     WinBio.AttachThreadInput(thisThread, fgThread, true);
@@ -294,19 +293,16 @@ namespace PBFingerBridge
 
         static void CloseFocusWindow()
         {
-            System.Windows.Forms.MethodInvoker close = null;
+            var f = _focusForm;
+            _focusForm = null;
+            // Clearing the field first means a second call does nothing.
+            if (f == null) return;
+            try
             {
-                var f = _focusForm;
-                _focusForm = null;
-                // Clearing the field first means a second call does nothing.
-                if (f == null) return;
-                try
-                {
-                    // Close the form on its own UI thread.
-                    f.Invoke(close ?? (close = () => f.Close()));
-                }
-                catch { }
+                // Close the form on its own UI thread.
+                f.Invoke(new System.Windows.Forms.MethodInvoker(f.Close));
             }
+            catch { }
         }
 
         // ---------------------------------------------------------------
@@ -411,14 +407,14 @@ namespace PBFingerBridge
                     Emit("{\"event\":\"enrollCanceled\"}");
                     return;
                 }
-                bool good = hr == WinBio.Ok || hr == (int)WinBio.MoreData;
+                bool good = hr == WinBio.Ok || hr == WinBio.MoreData;
                 if (good)
                 {
                     bad = 0;
                     captures++;
                     // After 5 good captures a commit is tried early even though the sensor still
                     // asks for more; if it fails, capturing continues.
-                    if (hr == (int)WinBio.MoreData && captures >= 5)
+                    if (hr == WinBio.MoreData && captures >= 5)
                     {
                         WinBio.Identity _id;
                         bool _isNew;
