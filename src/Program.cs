@@ -109,7 +109,7 @@ namespace PBFingerBridge
             var t = new Thread(() =>
             {
                 try { work(); }
-                catch (Exception ex) { Emit("{\"event\":\"error\",\"message\":" + J(ex.Message) + "}"); }
+                catch (Exception ex) { Emit("{\"event\":\"error\",\"message\":" + JsonString(ex.Message) + "}"); }
                 finally { _busy = false; }
             });
             t.IsBackground = true;
@@ -127,7 +127,7 @@ namespace PBFingerBridge
         /// Produces a quoted JSON string; control characters are replaced by spaces rather than
         /// escaped, e.g. a newline in a message becomes a space.
         /// </summary>
-        static string J(string s)
+        static string JsonString(string s)
         {
             if (s == null) return "\"\"";
             var sb = new StringBuilder("\"");
@@ -214,7 +214,7 @@ namespace PBFingerBridge
             Emit("{\"event\":\"status\",\"deviceFound\":" + (found ? "true" : "false")
                 + ",\"ready\":" + (ready ? "true" : "false")
                 + ",\"sessionOk\":" + (sessionOk ? "true" : "false")
-                + ",\"description\":" + J(found ? unit.Description : "") + "}");
+                + ",\"description\":" + JsonString(found ? unit.Description : "") + "}");
         }
 
         static bool EnsureSession(out string error)
@@ -341,7 +341,7 @@ namespace PBFingerBridge
                 CloseSession();
                 if (!EnsureSession(out err))
                 {
-                    Emit("{\"event\":\"enrollError\",\"message\":" + J("open session failed: " + err) + "}");
+                    Emit("{\"event\":\"enrollError\",\"message\":" + JsonString("open session failed: " + err) + "}");
                     return;
                 }
             }
@@ -388,7 +388,7 @@ namespace PBFingerBridge
             if (hr != WinBio.Ok)
             {
                 CloseSession();
-                Emit("{\"event\":\"enrollError\",\"message\":" + J("begin failed: " + attemptLog.ToString().Trim()) + "}");
+                Emit("{\"event\":\"enrollError\",\"message\":" + JsonString("begin failed: " + attemptLog.ToString().Trim()) + "}");
                 return;
             }
 
@@ -416,13 +416,13 @@ namespace PBFingerBridge
                     // asks for more; if it fails, capturing continues.
                     if (hr == WinBio.MoreData && captures >= 5)
                     {
-                        WinBio.Identity _id;
-                        bool _isNew;
-                        int chr = WinBio.WinBioEnrollCommit(_session, out _id, out _isNew);
+                        WinBio.Identity earlyId;
+                        bool earlyIsNew;
+                        int chr = WinBio.WinBioEnrollCommit(_session, out earlyId, out earlyIsNew);
                         if (chr == WinBio.Ok)
                         {
                             Emit("{\"event\":\"enrollProgress\",\"captures\":" + captures + ",\"good\":true,\"done\":true}");
-                            Emit("{\"event\":\"enrollDone\",\"identity\":" + J(_id.TemplateGuid.ToString("D")) + ",\"subFactor\":" + subFactor + ",\"isNew\":" + (_isNew ? "true" : "false") + "}");
+                            Emit("{\"event\":\"enrollDone\",\"identity\":" + JsonString(earlyId.TemplateGuid.ToString("D")) + ",\"subFactor\":" + subFactor + ",\"isNew\":" + (earlyIsNew ? "true" : "false") + "}");
                             return;
                         }
                     }
@@ -459,7 +459,7 @@ namespace PBFingerBridge
                 Emit("{\"event\":\"enrollError\",\"message\":\"commit failed 0x" + hr.ToString("X8") + "\"}");
                 return;
             }
-            Emit("{\"event\":\"enrollDone\",\"identity\":" + J(id.TemplateGuid.ToString("D")) + ",\"subFactor\":" + subFactor + ",\"isNew\":" + (isNewTpl ? "true" : "false") + "}");
+            Emit("{\"event\":\"enrollDone\",\"identity\":" + JsonString(id.TemplateGuid.ToString("D")) + ",\"subFactor\":" + subFactor + ",\"isNew\":" + (isNewTpl ? "true" : "false") + "}");
         }
 
         static void RunIdentifyLoop()
@@ -471,7 +471,7 @@ namespace PBFingerBridge
             if (!EnsureSession(out err))
             {
                 CloseSession();
-                Emit("{\"event\":\"identifyError\",\"message\":" + J(err) + "}");
+                Emit("{\"event\":\"identifyError\",\"message\":" + JsonString(err) + "}");
                 Emit("{\"event\":\"identifyStopped\"}");
                 return;
             }
@@ -489,7 +489,7 @@ namespace PBFingerBridge
                 if (hr == WinBio.Ok)
                 {
                     consecutiveFails = 0;
-                    Emit("{\"event\":\"identified\",\"identity\":" + J(id.TemplateGuid.ToString("D")) + ",\"subFactor\":" + subFactor + "}");
+                    Emit("{\"event\":\"identified\",\"identity\":" + JsonString(id.TemplateGuid.ToString("D")) + ",\"subFactor\":" + subFactor + "}");
                     // Pause after a match so one touch is not reported repeatedly.
                     Thread.Sleep(1200);
                 }
