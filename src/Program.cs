@@ -578,7 +578,7 @@ namespace PBFingerBridge
                 if (k == null) { Console.Error.WriteLine("WbioSrvc Databases key missing"); return 5; }
                 using (RegistryKey sub = k.CreateSubKey(dbIdStr))
                 {
-                    sub.SetValue("BiometricType", 8, RegistryValueKind.DWord);
+                    sub.SetValue("BiometricType", (int)WinBio.FactorFingerprint, RegistryValueKind.DWord);
                     // Attributes and data format are copied from the sensor's current database so
                     // the private one is compatible with it.
                     sub.SetValue("Attributes", (int)schema.Attributes, RegistryValueKind.DWord);

@@ -7,7 +7,7 @@ namespace PBFingerBridge
     public static class WinBio
     {
         /// <summary>
-        /// Fingerprint factor; Setup writes the same value 8 as BiometricType.
+        /// Fingerprint factor; Setup also writes it as the database's BiometricType.
         /// </summary>
         public const uint FactorFingerprint = 8;
         public const uint PoolPrivate = 2;
