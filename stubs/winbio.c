@@ -141,6 +141,17 @@ static int nextTemplate(FILE *f, Template *t)
     return 0;
 }
 
+/* The first enrolled template of a finger, of any sub-factor when subFactor is negative. */
+static int findTemplate(const char *finger, int subFactor, Template *t)
+{
+    FILE *f = openState("templates", "r");
+    int found = 0;
+    while (!found && nextTemplate(f, t))
+        found = strcmp(t->finger, finger) == 0 && (subFactor < 0 || t->subFactor == (unsigned)subFactor);
+    if (f) fclose(f);
+    return found;
+}
+
 static void writeTemplate(FILE *f, const Template *t)
 {
     char text[40];
@@ -277,11 +288,7 @@ int32_t WinBioEnrollCommit(uint32_t sessionHandle, Identity *identity, uint8_t *
     if (!s) return E_HANDLE;
     identity->type = WINBIO_ID_TYPE_GUID;
     s->samples = 0;
-    FILE *f = openState("templates", "r");
-    int found = 0;
-    while (!found && nextTemplate(f, &t)) found = t.subFactor == s->subFactor && strcmp(t.finger, s->finger) == 0;
-    if (f) fclose(f);
-    if (found)
+    if (findTemplate(s->finger, s->subFactor, &t))
     {
         identity->value.templateGuid = t.id;
         return S_OK;
@@ -291,7 +298,8 @@ int32_t WinBioEnrollCommit(uint32_t sessionHandle, Identity *identity, uint8_t *
     t.id.data4[0] = (t.id.data4[0] & 0x3F) | 0x80;
     t.subFactor = s->subFactor;
     snprintf(t.finger, sizeof t.finger, "%s", s->finger);
-    if (!(f = openState("templates", "a"))) return E_OUTOFMEMORY;
+    FILE *f = openState("templates", "a");
+    if (!f) return E_OUTOFMEMORY;
     writeTemplate(f, &t);
     fclose(f);
     identity->value.templateGuid = t.id;
@@ -325,11 +333,7 @@ int32_t WinBioIdentify(uint32_t sessionHandle, uint32_t *unitId, Identity *ident
         *rejectDetail = WINBIO_FP_POOR_QUALITY;
         return WINBIO_E_BAD_CAPTURE;
     }
-    FILE *f = openState("templates", "r");
-    int found = 0;
-    while (!found && nextTemplate(f, &t)) found = strcmp(t.finger, touch) == 0;
-    if (f) fclose(f);
-    if (!found) return WINBIO_E_UNKNOWN_ID;
+    if (!findTemplate(touch, -1, &t)) return WINBIO_E_UNKNOWN_ID;
     identity->type = WINBIO_ID_TYPE_GUID;
     identity->value.templateGuid = t.id;
     *subFactor = t.subFactor;
